@@ -1,7 +1,7 @@
 // Stand-in for Microsoft SQL Server, written for running and testing DatabaseHelper here; it is not SQL Server.
-// It speaks the part of TDS 7.4 that System.Data.SqlClient uses for these jobs, runs statements on one in-memory
-// SQLite database and keeps Service Broker queues, services and query-notification subscriptions in memory.
-// Usage: SqlServer <port> <database>
+// It speaks the TDS 7.4 that System.Data.SqlClient uses for these jobs, runs statements on in-memory SQLite
+// and keeps Service Broker queues (a service is its queue, as SqlDependency makes them) and query-notification
+// subscriptions in memory. Usage: <port> <database>
 using System.Net;
 using System.Net.Sockets;
 using System.Numerics;
@@ -9,11 +9,12 @@ using System.Security;
 using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
+using static System.StringComparer;
 using static System.Text.RegularExpressions.RegexOptions;
 
 var name = args[1];
 var U = Encoding.Unicode;
-var T = new Dictionary<char, byte[]> { ['b'] = [0x68, 1], ['i'] = [0x26, 4], ['l'] = [0x26, 8], ['f'] = [0x6D, 8], ['g'] = [0x24, 16], ['s'] = [0xE7, 0xFF, 0xFF, 9, 4, 0xD0, 0, 0x34], ['x'] = [0xF1, 0] };
+var T = new Dictionary<char, byte[]> { ['b'] = [0x68, 1], ['l'] = [0x26, 8], ['f'] = [0x6D, 8], ['g'] = [0x24, 16], ['s'] = [0xE7, 0xFF, 0xFF, 9, 4, 0xD0, 0, 0x34], ['x'] = [0xF1, 0] };
 var db = new SqliteConnection("Data Source=:memory:");
 db.Open();
 db.CreateFunction("db_id", () => 5L);
@@ -21,8 +22,7 @@ new SqliteCommand($"CREATE TABLE sys_databases(name, database_id, is_broker_enab
     "CREATE VIEW INFORMATION_SCHEMA_COLUMNS AS SELECT m.name TABLE_NAME, p.name COLUMN_NAME, p.cid + 1 ORDINAL_POSITION FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type = 'table'", db).ExecuteNonQuery();
 var changes = new List<(string table, int kind)>();
 SQLitePCL.raw.sqlite3_update_hook(db.Handle, (_, kind, _, table, _) => changes.Add((table.utf8_to_string(), kind)), null);
-var queues = new Dictionary<string, Queue<object[]>>(StringComparer.OrdinalIgnoreCase);
-var services = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+var queues = new Dictionary<string, Queue<object[]>>(OrdinalIgnoreCase);
 var subscriptions = new List<(string id, string service, string[] tables)>();
 int messages = 0;
 var listener = new TcpListener(IPAddress.Loopback, int.Parse(args[0]));
@@ -46,9 +46,9 @@ void Tok(BinaryWriter w, byte token, Action<BinaryWriter> body)
 
 void Done(BinaryWriter w, int token, int status, long count) { w.Write((byte)token); w.Write((ushort)status); w.Write((ushort)0); w.Write(count); }
 
-void Error(BinaryWriter w, int number, byte severity, string message) => Tok(w, 0xAA, x =>
+void Error(BinaryWriter w, int number, string message) => Tok(w, 0xAA, x =>
 {
-    x.Write(number); x.Write((byte)1); x.Write(severity);
+    x.Write(number); x.Write((byte)1); x.Write((byte)16);
     x.Write((ushort)message.Length); x.Write(U.GetBytes(message)); BV(x, "SqlServer"); BV(x, ""); x.Write(1);
 });
 
@@ -67,8 +67,7 @@ void Val(BinaryWriter w, char kind, object v)
     {
         byte[] d = kind switch
         {
-            'b' => [(byte)(Convert.ToInt64(v) != 0 ? 1 : 0)],
-            'i' => BitConverter.GetBytes(Convert.ToInt32(v)),
+            'b' => [Convert.ToByte(v)],
             'l' => BitConverter.GetBytes(Convert.ToInt64(v)),
             'f' => BitConverter.GetBytes(Convert.ToDouble(v)),
             _ => ((Guid)v).ToByteArray()
@@ -89,7 +88,7 @@ void Result(BinaryWriter w, string kinds, string[] names, List<object[]> rows, i
     Done(w, done, 0x11, rows.Count);
 }
 
-(string name, byte status, object value) Param(BinaryReader r)
+P Param(BinaryReader r)
 {
     var n = U.GetString(r.ReadBytes(r.ReadByte() * 2));
     var status = r.ReadByte();
@@ -99,15 +98,15 @@ void Result(BinaryWriter w, string kinds, string[] names, List<object[]> rows, i
         int max = type == 0x63 ? r.ReadInt32() : r.ReadUInt16();
         r.ReadBytes(5);
         var b = new MemoryStream();
-        if (type == 0x63) { int l = r.ReadInt32(); if (l < 0) return (n, status, null); b.Write(r.ReadBytes(l)); }
-        else if (max < 0xFFFF) { int l = r.ReadUInt16(); if (l == 0xFFFF) return (n, status, null); b.Write(r.ReadBytes(l)); }
-        else if (r.ReadUInt64() == ulong.MaxValue) return (n, status, null);
-        else for (int l; (l = r.ReadInt32()) > 0;) b.Write(r.ReadBytes(l));
-        return (n, status, U.GetString(b.ToArray()));
+        int l = max == 0xFFFF ? (int)r.ReadInt64() : type == 0x63 ? r.ReadInt32() : r.ReadInt16();
+        if (l < 0) return new(n, status, null);
+        if (max < 0xFFFF) b.Write(r.ReadBytes(l));
+        else while ((l = r.ReadInt32()) > 0) b.Write(r.ReadBytes(l));
+        return new(n, status, U.GetString(b.ToArray()));
     }
     r.ReadByte();
     var d = r.ReadBytes(r.ReadByte());
-    return (n, status, d.Length == 0 ? null : type switch
+    return new(n, status, d.Length == 0 ? null : type switch
     {
         0x68 => d[0] != 0,
         0x6D => d.Length == 4 ? BitConverter.ToSingle(d) : BitConverter.ToDouble(d),
@@ -116,17 +115,7 @@ void Result(BinaryWriter w, string kinds, string[] names, List<object[]> rows, i
     });
 }
 
-void Post(string service, string id, string info)
-{
-    lock (queues)
-    {
-        Q(services.GetValueOrDefault(service, service)).Enqueue(["http://schemas.microsoft.com/SQL/Notifications/QueryNotification", Guid.NewGuid(),
-            $"<qn:QueryNotification xmlns:qn=\"http://schemas.microsoft.com/SQL/Notifications/QueryNotification\" id=\"{++messages}\" type=\"change\" source=\"data\" info=\"{info}\"><qn:Message>{SecurityElement.Escape(id)}</qn:Message></qn:QueryNotification>"]);
-        Monitor.PulseAll(queues);
-    }
-}
-
-long Sql(BinaryWriter w, string text, IEnumerable<(string name, byte status, object value)> ps, string id, string service, int done)
+long Sql(BinaryWriter w, string text, IEnumerable<P> ps, string id, string service, int done)
 {
     var sql = Regex.Replace(text, @"dbo\.|\(max\)", "", IgnoreCase);
     sql = Regex.Replace(sql, @"\b(sys|INFORMATION_SCHEMA)\.", "$1_", IgnoreCase);
@@ -136,28 +125,34 @@ long Sql(BinaryWriter w, string text, IEnumerable<(string name, byte status, obj
     {
         changes.Clear();
         var cmd = new SqliteCommand(sql, db);
-        foreach (var p in ps) cmd.Parameters.AddWithValue(p.name, p.value ?? DBNull.Value);
+        foreach (var p in ps) cmd.Parameters.AddWithValue(p.Name, p.Value ?? DBNull.Value);
         long count;
         using (var rd = cmd.ExecuteReader())
         {
             do
             {
                 if (rd.FieldCount == 0) continue;
-                var decl = Enumerable.Range(0, rd.FieldCount).Select(i => rd.GetDataTypeName(i).ToUpper()).ToArray();
+                var columns = Enumerable.Range(0, rd.FieldCount);
+                var decl = columns.Select(i => rd.GetDataTypeName(i).ToUpper()).ToArray();
                 var rows = new List<object[]>();
                 while (rd.Read()) { var row = new object[rd.FieldCount]; rd.GetValues(row); rows.Add(row); }
                 var kinds = string.Concat(decl.Select((d, i) => rows.Select(x => x[i]).FirstOrDefault(x => x is not DBNull) is var v &&
-                    d.Contains("BIT") ? 'b' : d.Contains("BIGINT") ? 'l' : d.Contains("INT") ? 'i' : Regex.IsMatch(d, "REAL|FLOA|DOUB") || v is double ? 'f' : v is long ? 'l' : 's'));
-                Result(w, kinds, Enumerable.Range(0, rd.FieldCount).Select(rd.GetName).ToArray(), rows, done);
+                    d.Contains("BIT") ? 'b' : d.Contains("INT") || v is long ? 'l' : Regex.IsMatch(d, "REAL|FLOA|DOUB") || v is double ? 'f' : 's'));
+                Result(w, kinds, columns.Select(rd.GetName).ToArray(), rows, done);
             } while (rd.NextResult());
             count = Math.Max(0, rd.RecordsAffected);
         }
         if (id != null) subscriptions.Add((id, service, Regex.Matches(sql, @"\b(?:from|join)\s+\[?(\w+)", IgnoreCase).Select(m => m.Groups[1].Value).ToArray()));
         foreach (var (table, kind) in changes)
-            foreach (var s in subscriptions.Where(s => s.tables.Contains(table, StringComparer.OrdinalIgnoreCase)).ToList())
+            foreach (var s in subscriptions.Where(s => s.tables.Contains(table, OrdinalIgnoreCase)).ToList())
             {
                 subscriptions.Remove(s);
-                Post(s.service, s.id, kind == 18 ? "insert" : kind == 9 ? "delete" : "update");
+                lock (queues)
+                {
+                    Q(s.service).Enqueue(["http://schemas.microsoft.com/SQL/Notifications/QueryNotification", Guid.NewGuid(),
+                        $"<qn:QueryNotification xmlns:qn=\"http://schemas.microsoft.com/SQL/Notifications/QueryNotification\" id=\"{++messages}\" type=\"change\" source=\"data\" info=\"{(kind == 18 ? "insert" : kind == 9 ? "delete" : "update")}\"><qn:Message>{SecurityElement.Escape(s.id)}</qn:Message></qn:QueryNotification>"]);
+                    Monitor.PulseAll(queues);
+                }
             }
         return count;
     }
@@ -180,20 +175,20 @@ void Serve(TcpClient client)
         var (type, data) = Read();
         var m = new MemoryStream();
         var w = new BinaryWriter(m);
-        if (type == 0x12) w.Write(new byte[] { 0, 0, 11, 0, 6, 1, 0, 17, 0, 1, 0xFF, 15, 0, 7, 0xD0, 0, 0, 2 });
+        if (type == 0x12) w.Write([0, 0, 11, 0, 6, 1, 0, 17, 0, 1, 0xFF, 15, 0, 7, 0xD0, 0, 0, 2]);
         else if (type == 0x10)
         {
             var wanted = U.GetString(data, BitConverter.ToUInt16(data, 68), BitConverter.ToUInt16(data, 70) * 2);
-            if (wanted != "" && !wanted.Equals(name, StringComparison.OrdinalIgnoreCase))
+            if (wanted != "" && !OrdinalIgnoreCase.Equals(wanted, name))
             {
-                Error(w, 4060, 14, $"Cannot open database \"{wanted}\" requested by the login. The login failed.");
+                Error(w, 4060, $"Cannot open database \"{wanted}\".");
                 Done(w, 0xFD, 2, 0);
                 Send();
                 return;
             }
             Tok(w, 0xE3, x => { x.Write((byte)1); BV(x, name); x.Write((byte)0); });
-            Tok(w, 0xE3, x => x.Write(new byte[] { 7, 5, 9, 4, 0xD0, 0, 0x34, 0 }));
-            Tok(w, 0xAD, x => { x.Write(new byte[] { 1, 0x74, 0, 0, 4 }); BV(x, "SqlServer"); x.Write(new byte[] { 15, 0, 7, 0xD0 }); });
+            Tok(w, 0xE3, x => x.Write([7, 5, 9, 4, 0xD0, 0, 0x34, 0]));
+            Tok(w, 0xAD, x => { x.Write([1, 0x74, 0, 0, 4]); BV(x, "SqlServer"); x.Write([15, 0, 7, 0xD0]); });
             Done(w, 0xFD, 0, 0);
         }
         else if (type == 6) Done(w, 0xFD, 0x20, 0);
@@ -231,34 +226,28 @@ void Serve(TcpClient client)
         if (type == 0x0E)
         {
             var request = r.ReadUInt16();
-            Tok(w, 0xE3, x =>
-            {
-                x.Write((byte)(request == 5 ? 8 : request == 7 ? 9 : 10));
-                if (request != 5) x.Write((byte)0);
-                x.Write((byte)8); x.Write(1L);
-                if (request == 5) x.Write((byte)0);
-            });
+            Tok(w, 0xE3, x => x.Write(request == 5 ? [8, 8, 1, 0, 0, 0, 0, 0, 0, 0, 0] : new byte[] { (byte)(request == 7 ? 9 : 10), 0, 8, 1, 0, 0, 0, 0, 0, 0, 0 }));
             Done(w, 0xFD, 0, 0);
             return;
         }
-        var ps = new List<(string name, byte status, object value)>();
+        var ps = new List<P>();
         string text;
         if (type == 1) text = U.GetString(r.ReadBytes((int)(r.BaseStream.Length - end)));
         else
         {
             r.ReadBytes(6);
             while (r.BaseStream.Position < r.BaseStream.Length) ps.Add(Param(r));
-            text = (string)ps[0].value;
+            text = (string)ps[0].Value;
         }
         int final = type == 1 ? 0xFD : 0xFE, done = type == 1 ? 0xFD : 0xFF;
         long count = 0;
         try
         {
-            if (text.Contains("CREATE PROCEDURE")) { }
+            if (Regex.IsMatch(text, "CREATE PROCEDURE|CREATE QUEUE|END CONVERSATION") && !text.Contains("WAITFOR")) { }
             else if (text.Contains("WAITFOR"))
             {
                 var wait = Regex.Match(text, @"from \[(.+?)\]\), TIMEOUT (@\w+)", IgnoreCase);
-                var until = DateTime.UtcNow.AddMilliseconds(Convert.ToDouble(ps.First(p => p.name == wait.Groups[2].Value).value));
+                var until = DateTime.UtcNow.AddMilliseconds(Convert.ToDouble(ps.First(p => p.Name == wait.Groups[2].Value).Value));
                 object[] message = null;
                 lock (queues)
                     while (!Q(wait.Groups[1].Value).TryDequeue(out message) && client.Available == 0 && DateTime.UtcNow < until)
@@ -271,28 +260,24 @@ void Serve(TcpClient client)
                 }
                 Result(w, "sgx", ["message_type_name", "conversation_handle", "message_body"], message == null ? [] : [message], done);
             }
-            else if (text.Contains("CREATE QUEUE"))
-                lock (queues)
-                    foreach (Match s in Regex.Matches(text, @"CREATE SERVICE \[(.+?)\] ON QUEUE \[(.+?)\]"))
-                        services[s.Groups[1].Value] = s.Groups[2].Value;
-            else if (text.Contains("DROP SERVICE"))
-                lock (queues)
-                    foreach (Match s in Regex.Matches(text, @"DROP (SERVICE|QUEUE) \[(.+?)\]"))
-                        _ = s.Groups[1].Value == "QUEUE" ? queues.Remove(s.Groups[2].Value) : services.Remove(s.Groups[2].Value);
-            else if (!text.Contains("END CONVERSATION"))
+            else if (text.Contains("DROP QUEUE"))
+                lock (queues) queues.Remove(Regex.Match(text, @"DROP QUEUE \[(.+?)\]").Groups[1].Value);
+            else
                 count = Sql(w, text, ps.Skip(2), id, service, done);
             for (int i = 0; i < ps.Count; i++)
-                if ((ps[i].status & 1) != 0)
+                if ((ps[i].Status & 1) != 0)
                 {
-                    w.Write((byte)0xAC); w.Write((ushort)i); BV(w, ps[i].name);
+                    w.Write((byte)0xAC); w.Write((ushort)i); BV(w, ps[i].Name);
                     w.Write((byte)1); w.Write(0); w.Write((ushort)1); w.Write(T['g']); Val(w, 'g', Guid.NewGuid());
                 }
             Done(w, final, 0x10, count);
         }
         catch (Exception e)
         {
-            Error(w, 50000, 16, e.Message);
+            Error(w, 50000, e.Message);
             Done(w, final, 2, 0);
         }
     }
 }
+
+record P(string Name, byte Status, object Value);
