@@ -243,8 +243,7 @@ void Serve(TcpClient client)
         long count = 0;
         try
         {
-            if (Regex.IsMatch(text, "CREATE PROCEDURE|CREATE QUEUE|END CONVERSATION") && !text.Contains("WAITFOR")) { }
-            else if (text.Contains("WAITFOR"))
+            if (text.Contains("WAITFOR"))
             {
                 var wait = Regex.Match(text, @"from \[(.+?)\]\), TIMEOUT (@\w+)", IgnoreCase);
                 var until = DateTime.UtcNow.AddMilliseconds(Convert.ToDouble(ps.First(p => p.Name == wait.Groups[2].Value).Value));
@@ -260,6 +259,7 @@ void Serve(TcpClient client)
                 }
                 Result(w, "sgx", ["message_type_name", "conversation_handle", "message_body"], message == null ? [] : [message], done);
             }
+            else if (Regex.IsMatch(text, "CREATE PROCEDURE|CREATE QUEUE|END CONVERSATION")) { }
             else if (text.Contains("DROP QUEUE"))
                 lock (queues) queues.Remove(Regex.Match(text, @"DROP QUEUE \[(.+?)\]").Groups[1].Value);
             else
