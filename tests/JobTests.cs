@@ -88,7 +88,7 @@ public class JobTests
     [Fact]
     public void StartSqlDepandencyNeedsBroker()
     {
-        var conStr = Db.ConnectionString + ";Application Name=start";
+        var conStr = Db.ConnectionString.Replace("User ID=pos", "User ID=start");
         SqlServiceBroker.SetStatus(Db, false);
         Assert.Throws<InvalidOperationException>(() => SqlServiceBroker.StartSqlDepandency(conStr));
         SqlServiceBroker.SetStatus(Db, true);
@@ -105,8 +105,11 @@ public class JobTests
         SqlServiceBroker.SetStatus(Db, true);
         SqlServiceBroker.StartSqlDepandency(Db.ConnectionString);
         var events = new BlockingCollection<string>();
-        var detector = new TableChangeDetector(Db, "TILL");
+        var db = new Database(Db.ConnectionString);
+        var detector = new TableChangeDetector(db, "TILL");
         detector.TableChanged += e => events.Add(e.TableName + " " + e.SqlChangeType);
+        var reset = new ManualResetEventSlim();
+        detector.SqlReset += reset.Set;
         detector.Begin();
         var other = new Database(Server, "POPSR", "till", "pw");
         foreach (var (sql, change) in new[] { ("INSERT INTO TILL VALUES (1, 'a')", "Insert"), ("UPDATE TILL SET NAME = 'b'", "Update"), ("DELETE FROM TILL", "Delete") })
@@ -115,6 +118,16 @@ public class JobTests
             Assert.True(events.TryTake(out var seen, 10000));
             Assert.Equal("TILL " + change, seen);
             Thread.Sleep(1000);
+            if (change == "Update")
+            {
+                db.ConnectionString = Db.ConnectionString.Replace("POPSR", "OTHER");
+                other.ExecuteQuery("UPDATE TILL SET NAME = 'c'");
+                Assert.True(events.TryTake(out _, 10000));
+                Thread.Sleep(1000);
+                db.ConnectionString = Db.ConnectionString;
+                Assert.True(reset.Wait(15000));
+                Thread.Sleep(1000);
+            }
         }
         detector.End();
         other.ExecuteQuery("INSERT INTO TILL VALUES (2, 'c')");

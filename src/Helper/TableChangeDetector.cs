@@ -111,7 +111,15 @@ namespace DatabaseHelper.Helper
             {
                 if (TableChanged != null)
                     TableChanged(new TableChangedArgs(e.Info, _table));
-                ListenTable();
+                try
+                {
+                    ListenTable();
+                }
+                catch (Exception ee)
+                {
+                    Console.WriteLine(ee.ToString());
+                    _resetTimer.Start();
+                }
             }
         }
 
