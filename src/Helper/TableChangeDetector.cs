@@ -23,9 +23,9 @@ namespace DatabaseHelper.Helper
         System.Data.SqlClient.SqlDependency _dependency = null;
         Database _database;
         string _table = string.Empty;
-        string _brockerServiceName;
+        string _brokerServiceName;
         System.Timers.Timer _resetTimer;
-        volatile bool errorOcurred = false;
+        volatile bool errorOccurred = false;
         bool _running = false;
 
         public TableChangeDetector(Database db, string table)
@@ -45,7 +45,7 @@ namespace DatabaseHelper.Helper
         public TableChangeDetector(string brokerServiceName, string serverIP, string dbName, string userID, string password, string table):
             this(serverIP, dbName, userID, password, table)
         {
-            _brockerServiceName = brokerServiceName;
+            _brokerServiceName = brokerServiceName;
         }
 
 
@@ -56,7 +56,7 @@ namespace DatabaseHelper.Helper
                 try
                 {
                     SqlServiceBroker.StartSqlDepandency(_database.ConnectionString);
-                    errorOcurred = false;
+                    errorOccurred = false;
                     if (SqlReset != null)
                         SqlReset();
                     ListenTable();
@@ -82,7 +82,7 @@ namespace DatabaseHelper.Helper
             using (System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand(string.Format("SELECT [{0}] from dbo.[{1}]", primaryColumn.Replace("]", "]]"), table.Replace("]", "]]"))))
             {
                 cmd.CommandTimeout = 10000;
-                _dependency = new System.Data.SqlClient.SqlDependency(cmd, (_brockerServiceName == null ? null : "Service=" + _brockerServiceName), 0);
+                _dependency = new System.Data.SqlClient.SqlDependency(cmd, (_brokerServiceName == null ? null : "Service=" + _brokerServiceName), 0);
                 _dependency.OnChange += table_OnChange;
                 try
                 {
@@ -100,9 +100,9 @@ namespace DatabaseHelper.Helper
         void table_OnChange(object sender, System.Data.SqlClient.SqlNotificationEventArgs e)
         {
             _dependency.OnChange -= table_OnChange;
-            if (!errorOcurred && e.Info == System.Data.SqlClient.SqlNotificationInfo.Error)
+            if (!errorOccurred && e.Info == System.Data.SqlClient.SqlNotificationInfo.Error)
             {
-                errorOcurred = true;
+                errorOccurred = true;
                 _resetTimer.Start();
                 return;
             }
