@@ -1,5 +1,5 @@
 // Stand-in for Microsoft SQL Server, written for running and testing DatabaseHelper here; it is not SQL Server.
-// It speaks the TDS 7.4 that System.Data.SqlClient uses for these jobs, runs statements on in-memory SQLite
+// It speaks the TDS 7.4 that System.Data.SqlClient uses for this library, runs statements on in-memory SQLite
 // and keeps Service Broker queues (a service is its queue, as SqlDependency makes them) and query-notification
 // subscriptions in memory. Usage: <port> <database>
 using System.Net;

@@ -7,7 +7,7 @@ using DatabaseHelper;
 using DatabaseHelper.Helper;
 using Xunit;
 
-public class JobTests
+public class DatabaseHelperTests
 {
     const string Server = "127.0.0.1,14339";
     static readonly Database Db = Start();
